@@ -2,7 +2,13 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Threading;
+using System.Collections.Generic;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Xunit;
 
@@ -85,5 +91,68 @@ public class LauncherTests
         File.WriteAllBytes(pointer, Signed("0.2.0.0", Hash(newer)));
         Assert.Equal(bundled, App(Local()));
         File.Delete(pointer);
+    }
+
+    /// <summary>
+    /// The update origin for one test: a local proxy that takes CONNECT, ends TLS with a throwaway
+    /// certificate and answers each GET from files.
+    /// </summary>
+    static void Serve(TcpListener listener, X509Certificate2 certificate, Dictionary<string, byte[]> files)
+    {
+        string Head(Stream stream)
+        {
+            var head = new StringBuilder();
+            while (!head.ToString().EndsWith("\r\n\r\n")) { int b = stream.ReadByte(); if (b < 0) break; head.Append((char)b); }
+            return head.ToString();
+        }
+        try
+        {
+            while (true)
+            {
+                using var client = listener.AcceptTcpClient();
+                var plain = client.GetStream();
+                Head(plain);
+                plain.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n"), 0, 39);
+                using var tls = new SslStream(plain);
+                tls.AuthenticateAsServer(certificate);
+                string path = Head(tls).Split(' ')[1];
+                byte[] body = files.TryGetValue(path, out var found) ? found : new byte[0];
+                byte[] head = Encoding.ASCII.GetBytes((found == null ? "HTTP/1.1 404 Not Found" : "HTTP/1.1 200 OK") + "\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+                tls.Write(head, 0, head.Length);
+                tls.Write(body, 0, body.Length);
+            }
+        }
+        catch (SocketException) { }
+        catch (ObjectDisposedException) { }
+    }
+
+    [Fact]
+    public void UpdateStoresANewerSignedReleaseFromTheOrigin()
+    {
+        string folder = Path.Combine(Sandbox.Root, "origin");
+        Directory.CreateDirectory(folder);
+        Process.Start(new ProcessStartInfo("sh", "-c \"openssl req -x509 -newkey rsa:2048 -nodes -keyout k.pem -out c.pem -days 1 -subj /CN=almera-app.example -addext subjectAltName=DNS:almera-app.example && openssl pkcs12 -export -inkey k.pem -in c.pem -out o.pfx -passout pass:o -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 && cert-sync --quiet --user c.pem\"") { WorkingDirectory = folder, UseShellExecute = false }).WaitForExit();
+        byte[] app = Encoding.ASCII.GetBytes("update app"), text = Signed("0.3.1.0", Hash(app));
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var certificate = new X509Certificate2(Path.Combine(folder, "o.pfx"), "o");
+        new Thread(() => Serve(listener, certificate, new Dictionary<string, byte[]> { ["/release.txt"] = text, ["/app-0.3.1.0/Almera.exe"] = app })) { IsBackground = true }.Start();
+        // The launcher's client reaches the origin through https_proxy, and trusts the
+        // certificate once cert-sync has put it in the sandboxed user store.
+        Environment.SetEnvironmentVariable("https_proxy", "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
+        try
+        {
+            var latest = Sandbox.Call(typeof(AlmeraLauncher), "Check", Local());
+            Assert.Equal(Path.Combine(Root, "versions", "0.3.1.0", "Almera.exe"), App(latest));
+            Assert.Equal(app, File.ReadAllBytes(App(latest)));
+            Assert.Equal(text, File.ReadAllBytes(Path.Combine(Root, "release.txt")));
+            Assert.Same(latest, Sandbox.Call(typeof(AlmeraLauncher), "Check", latest));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("https_proxy", null);
+            listener.Stop();
+            File.Delete(Path.Combine(Root, "release.txt"));
+        }
     }
 }
