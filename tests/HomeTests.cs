@@ -7,6 +7,8 @@ using Xunit;
 
 public class HomeTests
 {
+    public HomeTests() { _ = Sandbox.Root; }
+
     static string Vault => (string)Sandbox.Static(typeof(Brewery), "Vault").GetValue(null);
     static string Activity => Path.Combine(Sandbox.Data, "AlmeraBrewery", "Activity");
 

@@ -13,6 +13,8 @@ using Xunit;
 
 public class LauncherTests
 {
+    public LauncherTests() { _ = Sandbox.Root; }
+
     static readonly Type Release = typeof(AlmeraLauncher).GetNestedType("Release", System.Reflection.BindingFlags.NonPublic);
     static readonly string Publisher = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "002_part", "publisher", "publisher.key");
     static string Root => Path.Combine(Sandbox.Data, "Programs", "AlmeraBrewery");

@@ -7,7 +7,8 @@ using Xunit;
 
 /// <summary>
 /// Points the user folders at one temporary folder before any program type reads them. Mono reads
-/// HOME once at start, so the vault path, fixed from it, is pointed there as well.
+/// HOME once at start, so the vault path, fixed from it, is pointed there as well. Each test class
+/// touches Root in its constructor.
 /// </summary>
 static class Sandbox
 {
