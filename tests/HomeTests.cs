@@ -10,7 +10,7 @@ public class HomeTests
     public HomeTests() { _ = Sandbox.Root; }
 
     static string Vault => (string)Sandbox.Static(typeof(Brewery), "Vault").GetValue(null);
-    static string Activity => Path.Combine(Sandbox.Data, "AlmeraBrewery", "Activity");
+    static string ActivityHome => Path.Combine(Sandbox.Data, "AlmeraBrewery", "Activity");
 
     [Fact]
     public void HomeStartPreparesTheVaultAndKeepsAnExistingNote()
@@ -42,14 +42,14 @@ public class HomeTests
     {
         string shared = Path.Combine(Sandbox.Root, "Ольховская мастерская");
         Directory.CreateDirectory(shared);
-        Directory.CreateDirectory(Activity);
-        File.WriteAllText(Path.Combine(Activity, "directory.txt"), shared);
-        global::Activity.Record("Главная", "Открыта программа");
-        string queued = Directory.GetFiles(Path.Combine(Activity, "Events"), "*.json").Single(f => File.ReadAllText(f).Contains("Открыта программа"));
+        Directory.CreateDirectory(ActivityHome);
+        File.WriteAllText(Path.Combine(ActivityHome, "directory.txt"), shared);
+        Activity.Record("Главная", "Открыта программа");
+        string queued = Directory.GetFiles(Path.Combine(ActivityHome, "Events"), "*.json").Single(f => File.ReadAllText(f).Contains("Открыта программа"));
         Assert.True(File.Exists(Path.Combine(shared, "Журнал активности", Path.GetFileName(queued))));
         Directory.Delete(shared, true);
-        Assert.Null(global::Activity.Shared());
-        File.Delete(Path.Combine(Activity, "directory.txt"));
+        Assert.Null(Activity.Shared());
+        File.Delete(Path.Combine(ActivityHome, "directory.txt"));
     }
 
     [Fact]

@@ -31,7 +31,8 @@ public class LauncherTests
         if (key == null) key = Publisher;
         else Process.Start("openssl", "genrsa -out \"" + key + "\" 2048").WaitForExit();
         var openssl = Process.Start(new ProcessStartInfo("openssl", "dgst -sha256 -sign \"" + key + "\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
-        openssl.StandardInput.BaseStream.Write(Encoding.ASCII.GetBytes(version + "\n" + hash), 0, version.Length + 1 + hash.Length);
+        byte[] payload = Encoding.ASCII.GetBytes(version + "\n" + hash);
+        openssl.StandardInput.BaseStream.Write(payload, 0, payload.Length);
         openssl.StandardInput.Close();
         using var signature = new MemoryStream();
         openssl.StandardOutput.BaseStream.CopyTo(signature);
@@ -113,7 +114,8 @@ public class LauncherTests
                 using var client = listener.AcceptTcpClient();
                 var plain = client.GetStream();
                 Head(plain);
-                plain.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n"), 0, 39);
+                byte[] established = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n");
+                plain.Write(established, 0, established.Length);
                 using var tls = new SslStream(plain);
                 tls.AuthenticateAsServer(certificate);
                 string path = Head(tls).Split(' ')[1];
