@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Diagnostics;
 using System.Windows.Forms;
@@ -46,16 +47,10 @@ internal static class Brewery
         // Rerunning setup with identical bytes passes through, so shortcuts are recreated and the
         // program launches again; differing bytes stop the install before any shortcut is touched.
         if (!File.Exists(exe)) File.Copy(Application.ExecutablePath, exe);
-        else if (!File.ReadAllBytes(exe).AsSpanEqual(File.ReadAllBytes(Application.ExecutablePath))) throw new IOException("В папке установки уже есть другая версия программы.");
+        else if (!File.ReadAllBytes(exe).SequenceEqual(File.ReadAllBytes(Application.ExecutablePath))) throw new IOException("В папке установки уже есть другая версия программы.");
         Shortcut(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), exe);
         Shortcut(Environment.GetFolderPath(Environment.SpecialFolder.Programs), exe);
         Process.Start(exe);
-    }
-    static bool AsSpanEqual(this byte[] first, byte[] second)
-    {
-        if (first.Length != second.Length) return false;
-        for (int i = 0; i < first.Length; i++) if (first[i] != second[i]) return false;
-        return true;
     }
     [STAThread]
     static void Main()
