@@ -1,19 +1,12 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.IO.Compression;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Security;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using System.Xml.Serialization;
-using Microsoft.Win32;
 
 internal static class IntegrationHelp {
     public static readonly Dictionary<string, string[]> Fields = new Dictionary<string, string[]> {
@@ -54,7 +47,7 @@ internal static class IntegrationHelp {
 /// empty token field.
 /// </summary>
 internal sealed class SheetProfiles : FlowLayoutPanel {
-        private static readonly string Local = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "AlmeraBrewery", "Google");
+        private static readonly string Local = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AlmeraBrewery", "Google");
         /// <summary>
         /// The folder is resolved on every access, so choosing a shared folder in the journal
         /// switches this list on the next refresh.
@@ -198,7 +191,7 @@ internal sealed class SheetProfiles : FlowLayoutPanel {
     }
 internal static class Activity {
         public sealed class Event { public string Time { get; set; } public string Section { get; set; } public string Action { get; set; } }
-        private static readonly string Home = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "AlmeraBrewery", "Activity");
+        private static readonly string Home = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AlmeraBrewery", "Activity");
         private static string Queue { get { return Path.Combine(Home, "Events"); } }
         /// <summary>
         /// A saved choice takes precedence over the search. If the chosen folder is missing, the
@@ -208,7 +201,7 @@ internal static class Activity {
             string pointer = Path.Combine(Home, "directory.txt");
             string directory;
             if (File.Exists(pointer)) { directory = File.ReadAllText(pointer); return Directory.Exists(directory) ? directory : null; }
-            string profile = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
+            string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             foreach (var name in new[] { "Yandex.Disk", "YandexDisk", "Яндекс.Диск", @"YandexDisk2026\Yandex.Disk" }) {
                 directory = Path.Combine(profile, name, "Ольховская мастерская");
                 if (Directory.Exists(directory)) return directory;

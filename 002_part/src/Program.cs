@@ -31,7 +31,7 @@ internal static class AlmeraLauncher
 			get
 			{
 				return Path.Combine(
-					AlmeraLauncher.Root,
+					Root,
 					"versions",
 					Version.ToString(),
 					"Almera.exe");
@@ -53,7 +53,7 @@ internal static class AlmeraLauncher
 			}
 			byte[] payload = Encoding.ASCII.GetBytes(lines[0] + "\n" + lines[1]);
 			using (X509Certificate2 trust = new X509Certificate2(
-				AlmeraLauncher.Resource("publisher.cer")))
+				Resource("publisher.cer")))
 			using (RSA key = trust.GetRSAPublicKey())
 			{
 				bool trusted = key.VerifyData(
@@ -85,7 +85,7 @@ internal static class AlmeraLauncher
 			Directory.CreateDirectory(Path.GetDirectoryName(App));
 			// An existing copy that already matches is left alone rather than rewritten.
 			valid = File.Exists(App) && Matches(File.ReadAllBytes(App));
-			if (!valid) AlmeraLauncher.Save(App, app);
+			if (!valid) Save(App, app);
 		}
 	}
 	private static byte[] Resource(string name)
