@@ -31,8 +31,7 @@ internal static class Brewery
     }
     static void Shortcut(string folder, string target)
     {
-        Type? shellType = Type.GetTypeFromProgID("WScript.Shell", true);
-        dynamic shell = Activator.CreateInstance(shellType!)!;
+        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell", true))!;
         dynamic link = shell.CreateShortcut(Path.Combine(folder,Name+".lnk"));
         // ",0" selects the first icon in the installed exe. The finally block releases both COM
         // objects even when Save throws.

@@ -63,29 +63,23 @@ internal static class AlmeraLauncher
 					RSASignaturePadding.Pkcs1);
 				if (!trusted) throw new InvalidDataException();
 			}
-			Release result = new Release();
-			result.Version = version;
-			result.Hash = lines[1];
-			return result;
+			return new Release { Version = version, Hash = lines[1] };
 		}
 		public bool Matches(byte[] data)
 		{
 			using (SHA256 hasher = SHA256.Create())
 			{
-				string value = BitConverter.ToString(hasher.ComputeHash(data)).Replace("-", "");
-				return value == Hash;
+				return BitConverter.ToString(hasher.ComputeHash(data)).Replace("-", "") == Hash;
 			}
 		}
 		public void Store(byte[] app)
 		{
 			// The hash is checked before anything is written, so a rejected download never reaches
 			// disk.
-			bool valid = Matches(app);
-			if (!valid) throw new InvalidDataException();
+			if (!Matches(app)) throw new InvalidDataException();
 			Directory.CreateDirectory(Path.GetDirectoryName(App));
 			// An existing copy that already matches is left alone rather than rewritten.
-			valid = File.Exists(App) && Matches(File.ReadAllBytes(App));
-			if (!valid) Save(App, app);
+			if (!File.Exists(App) || !Matches(File.ReadAllBytes(App))) Save(App, app);
 		}
 	}
 	private static byte[] Resource(string name)
