@@ -23,11 +23,11 @@ sealed class Connections:Form{
   Add("iiko",new[]{"ID приложения","Секрет приложения","API-ключ организации"},new[]{1,2},ReadIiko);
   Add("Google Таблицы",new[]{"ID таблицы","Диапазон, например Лист1!A1:B5","Токен OAuth с доступом на чтение"},new[]{2},ReadSheet);
   Add("Точка",new[]{"Код клиента нужного юрлица (customerCode)","Токен с правом чтения счетов этого юрлица"},new[]{1},ReadBank);
-  TabPage dalion=new TabPage("ДАЛИОН");var panel=new Label{Dock=DockStyle.Fill,Padding=new Padding(16),Text="Выберите XML-файл штатной выгрузки ДАЛИОН для 1С:Бухгалтерии. Здесь можно проверить состав перед настройкой обмена."};
+  TabPage dalion=new TabPage("ДАЛИОН");var result=new Label{Dock=DockStyle.Fill,Padding=new Padding(16),Text="Выберите XML-файл штатной выгрузки ДАЛИОН для 1С:Бухгалтерии. Здесь можно проверить состав перед настройкой обмена."};
   var choose=new Button{Text="Проверить XML выгрузки",Dock=DockStyle.Top,Height=42};
-  choose.Click+=delegate{using(var dlg=new OpenFileDialog{Filter="Выгрузка XML (*.xml)|*.xml",CheckFileExists=true}){if(dlg.ShowDialog(this)==DialogResult.OK)try{panel.Text=InspectDalion(dlg.FileName);}catch(XmlException){panel.Text="Файл не удалось разобрать как безопасный XML.";}catch(IOException){panel.Text="Файл недоступен для чтения.";}catch(UnauthorizedAccessException){panel.Text="Нет доступа к файлу.";}}};
+  choose.Click+=delegate{using(var dlg=new OpenFileDialog{Filter="Выгрузка XML (*.xml)|*.xml",CheckFileExists=true}){if(dlg.ShowDialog(this)==DialogResult.OK)try{result.Text=InspectDalion(dlg.FileName);}catch(XmlException){result.Text="Файл не удалось разобрать как безопасный XML.";}catch(IOException){result.Text="Файл недоступен для чтения.";}catch(UnauthorizedAccessException){result.Text="Нет доступа к файлу.";}}};
   var hint=new Label{Dock=DockStyle.Top,AutoSize=true,MaximumSize=new Size(625,0),Padding=new Padding(16,12,16,12),Text=IntegrationHelp.Fields["ДАЛИОН"][0]};
-  var dalionLink=SourceLink("ДАЛИОН");dalionLink.Dock=DockStyle.Bottom;dalion.Controls.Add(panel);dalion.Controls.Add(choose);dalion.Controls.Add(hint);dalion.Controls.Add(dalionLink);pages.TabPages.Add(dalion);}
+  var dalionLink=SourceLink("ДАЛИОН");dalionLink.Dock=DockStyle.Bottom;dalion.Controls.Add(result);dalion.Controls.Add(choose);dalion.Controls.Add(hint);dalion.Controls.Add(dalionLink);pages.TabPages.Add(dalion);}
  /// <summary>
  /// Elements named Документ.* or Справочник.* count under their own name. An Объект element counts
  /// under its Тип attribute, or as Объект if the attribute is absent. DTDs are prohibited and the
